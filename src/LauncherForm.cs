@@ -20,8 +20,8 @@ namespace LauncherSlim
 {
     public class LauncherForm : Form
     {
-        private const string Api = "https://api.tactical-game.example/api";
-        private const string Cdn = "https://cdn.tactical-game.example/game";
+        private static readonly string Api = Environment.GetEnvironmentVariable("CALMETO_API") ?? "https://api.tactical-game.example/api";
+        private static readonly string Cdn = Environment.GetEnvironmentVariable("CALMETO_CDN") ?? "https://cdn.tactical-game.example/game";
         
         private Panel _topBar;
         private Label _titleLabel;
@@ -110,10 +110,10 @@ namespace LauncherSlim
             this.Font = new Font("Segoe UI", 10F, FontStyle.Regular);
 
             _topBar = new Panel { Location = new Point(0, 0), Size = new Size(940, 36), BackColor = Color.FromArgb(16, 19, 26) };
-            _topBar.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle, 0xA1, 0x2, 0); } };
+            _topBar.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle, 0xA1, (IntPtr)0x2, IntPtr.Zero); } };
             
             _titleLabel = new Label { Text = "CALMETO // OPERATIVE LAUNCHER v2.1", ForeColor = Color.FromArgb(140, 150, 168), Font = new Font("Segoe UI", 9F, FontStyle.Bold), Location = new Point(14, 9), AutoSize = true };
-            _titleLabel.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle, 0xA1, 0x2, 0); } };
+            _titleLabel.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle, 0xA1, (IntPtr)0x2, IntPtr.Zero); } };
             
             _minBtn = new Button { Text = "—", Size = new Size(36, 36), Location = new Point(868, 0), FlatStyle = FlatStyle.Flat, ForeColor = Color.FromArgb(160, 170, 185), Cursor = Cursors.Hand };
             _minBtn.FlatAppearance.BorderSize = 0;

@@ -1,0 +1,7 @@
+namespace LauncherSlim;
+
+public static class Program
+{
+    [STAThread]
+    public static void Main() => Application.Run(new LauncherForm());
+}
