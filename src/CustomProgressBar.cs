@@ -30,8 +30,8 @@ public class CustomProgressBar : Control
         using (var bg = new SolidBrush(BackColor))
             g.FillRectangle(bg, ClientRectangle);
 
-        // Skipping the fill at zero avoids building a gradient brush over a zero-width rectangle.
-        if (_value > 0)
+        // Skipping the fill below one pixel avoids building a gradient brush over a zero-width rectangle.
+        if (ClientRectangle.Width * _value >= 100)
         {
             // Truncates toward zero; at width 250 and value 40 this gives 100 pixels.
             int w = (int)(ClientRectangle.Width * (_value / 100.0));

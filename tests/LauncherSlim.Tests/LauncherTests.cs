@@ -117,6 +117,11 @@ public class LauncherTests : IDisposable
         Assert.Equal(26000000, new FileInfo(Path.Combine(GameDir, "CALMETO.exe")).Length);
         Assert.Equal("1", File.ReadAllText(Path.Combine(GameDir, "version.txt")));
 
+        var bar = Get<CustomProgressBar>("_progressBar");
+        bar.Width = 50;
+        bar.Value = 1;
+        bar.DrawToBitmap(new Bitmap(50, bar.Height), bar.ClientRectangle);
+
         File.WriteAllText(Path.Combine(CdnDir, "version.txt"), "2");
         Open();
         Assert.Equal("Доступно обновление: v2 (текущая: v1)", Text("_lblClientStatus"));
