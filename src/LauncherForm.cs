@@ -363,7 +363,7 @@ namespace LauncherSlim
             var acc = ReadAccount();
             if (acc != null) { _token = acc[0]; _username = acc[1]; await RefreshMeAsync(); }
             UpdateStatusUI();
-            SwitchTab(string.IsNullOrEmpty(_token) ? "play" : "play");
+            SwitchTab("play");
             _ = CheckSelfUpdateAsync();
         }
 
